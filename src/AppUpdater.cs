@@ -18,7 +18,15 @@ namespace WelmeVo
     /// </summary>
     public static class AppUpdater
     {
-        private const string PublicUrl = "https://remote.example";
+        // ZALDENO_PUBLIC_URL points the updater at another relay, such as a local test server.
+        private static string PublicUrl
+        {
+            get
+            {
+                string value = Environment.GetEnvironmentVariable("ZALDENO_PUBLIC_URL");
+                return string.IsNullOrWhiteSpace(value) ? "https://remote.example" : value.Trim();
+            }
+        }
         private const string ClientHelperPipeName = "WelmeVoSasHelper";
         private const string ClientHelperCapabilitiesCommand = "capabilities";
         private const string ClientHelperTrustedSignerCapability = "trusted_signer_v1";
@@ -292,7 +300,7 @@ namespace WelmeVo
             {
                 client.Headers[HttpRequestHeader.CacheControl] = "no-cache";
                 // appKind goes into the path unescaped. Only the version query value is escaped.
-                string url = "https://remote.example/api/updates/" + appKind + "?version=" + Uri.EscapeDataString(BuildInfo.Version);
+                string url = PublicUrl + "/api/updates/" + appKind + "?version=" + Uri.EscapeDataString(BuildInfo.Version);
                 string json = client.DownloadString(url);
                 return Json.Deserialize<Dictionary<string, object>>(json);
             }

@@ -51,8 +51,11 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
 
 if not os.path.exists(CERT):
+    # cert-sync replaces the user's trusted list and tells certificates apart by subject, so each
+    # new certificate gets a subject of its own.
     os.makedirs(RUN, exist_ok=True)
-    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", "/CN=localhost",
+    subject = "/CN=localhost/O=WelmeVo stand-in " + os.urandom(4).hex()
+    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", subject,
                     "-addext", "subjectAltName=DNS:localhost", "-keyout", KEY, "-out", CERT], check=True, capture_output=True)
     subprocess.run(["cert-sync", "--user", CERT], check=True, capture_output=True)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)

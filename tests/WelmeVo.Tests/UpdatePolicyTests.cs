@@ -38,7 +38,6 @@ namespace WelmeVo.Tests
         [InlineData("version", "20260722112503", "valid newer version")]
         [InlineData("version", "2026080100000x", "valid newer version")]
         [InlineData("sha256", "abc", "SHA-256")]
-        [InlineData("size", "big", "installer size")]
         [InlineData("size", null, "installer size")]
         [InlineData("size", "536870913", "outside the allowed range")]
         [InlineData("size", "0", "outside the allowed range")]

@@ -5,7 +5,7 @@ Usage: update-server.py PORT RELEASE INSTALLER
 GET /api/updates/<app>?version=<v> answers the manifest of the release, computed from the installer
 file, with updateAvailable true only when <v> is older than RELEASE; GET /download/<app path> serves
 the installer's bytes; anything else is 404. On first start it makes a certificate for localhost in
-stubs/run/ and trusts it for Mono with `cert-sync --user`."""
+stubs/run/; each start trusts it for Mono with `cert-sync --user`."""
 import hashlib
 import http.server
 import json
@@ -52,12 +52,12 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
 if not os.path.exists(CERT):
     # cert-sync replaces the user's trusted list and tells certificates apart by subject, so each
-    # new certificate gets a subject of its own.
+    # new certificate gets a subject of its own, and each start trusts this checkout's again.
     os.makedirs(RUN, exist_ok=True)
     subject = "/CN=localhost/O=WelmeVo stand-in " + os.urandom(4).hex()
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650", "-subj", subject,
                     "-addext", "subjectAltName=DNS:localhost", "-keyout", KEY, "-out", CERT], check=True, capture_output=True)
-    subprocess.run(["cert-sync", "--user", CERT], check=True, capture_output=True)
+subprocess.run(["cert-sync", "--user", CERT], check=True, capture_output=True)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 context.load_cert_chain(CERT, KEY)
 server = http.server.ThreadingHTTPServer(("localhost", PORT), Handler)

@@ -143,7 +143,6 @@ namespace WelmeVo
             }
             return new Dictionary<string, object>
             {
-                { "codec", "h264" },
                 { "width", width },
                 { "height", height },
                 { "sequence", sequence },

@@ -360,20 +360,15 @@ static HRESULT decode(Object *self, Object *sample)
         }
         i = next;
     }
-    HRESULT hr = S_OK;
-    if (frame && frame_length != frame_bytes(self)) hr = E_INVALIDARG;
-    else if (frame)
+    if (!frame || frame_length != frame_bytes(self))
     {
-        uint8_t *copy = malloc(frame_length);
-        if (!copy) hr = E_OUTOFMEMORY;
-        else
-        {
-            memcpy(copy, frame, frame_length);
-            take_pending(self, copy, frame_length, sample);
-        }
+        free(bytes);
+        return frame ? E_INVALIDARG : S_OK;
     }
-    free(bytes);
-    return hr;
+    /* The frame moves to the start of the working copy, which becomes the pending output. */
+    memmove(bytes, frame, frame_length);
+    take_pending(self, bytes, frame_length, sample);
+    return S_OK;
 }
 
 /* Transforms */

@@ -49,7 +49,7 @@ namespace WelmeVo
                 {
                     try
                     {
-                        await CheckAndApply(appKind, owner, setStatus, canUpdate, false, null, false).ConfigureAwait(false);
+                        await CheckAndApply(appKind, owner, setStatus, canUpdate, false, null, true).ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {

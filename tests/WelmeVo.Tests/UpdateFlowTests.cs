@@ -140,6 +140,11 @@ namespace WelmeVo.Tests
 
             AppUpdater.StartAutoUpdateLoop("technician", form, statuses.Enqueue, () => true);
 
+            // The timed check asks before it installs; the test answers Yes.
+            Form dialog = null;
+            WaitFor(() => (dialog = (Form)form.Invoke(new Func<Form>(() => Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Text == "WelmeVo Update")))) != null, 30);
+            Assert.False(File.Exists(InstallerLog));
+            dialog.Invoke(new Action(() => dialog.Controls.OfType<Button>().First(button => button.Text.Contains("Yes")).PerformClick()));
             Assert.Equal("--silent --launch --wait-for-pid " + Process.GetCurrentProcess().Id, InstallerCommandLine());
             WaitFor(() => form.IsDisposed, 10);
         }

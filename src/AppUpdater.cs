@@ -433,7 +433,7 @@ namespace WelmeVo
                         // The running total is capped both at the manifest size and at 512 MiB
                         // (536870912 bytes), whichever is lower. The download stops on the first
                         // chunk that goes over.
-                        if (total > expectedSize || total > 536870912L)
+                        if (total > expectedSize || total > UpdateSecurityPolicy.MaxInstallerBytes)
                         {
                             throw new InvalidOperationException("Update download exceeded the approved size.");
                         }

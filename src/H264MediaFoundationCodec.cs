@@ -33,8 +33,8 @@ namespace WelmeVo
                 {
                     break;
                 }
-                int sc = StartCodeLength(annexBBytes, start);
-                int headerIndex = start + sc;
+                int startCodeLength = StartCodeLength(annexBBytes, start);
+                int headerIndex = start + startCodeLength;
                 if (headerIndex >= annexBBytes.Length)
                 {
                     break;
@@ -221,7 +221,7 @@ namespace WelmeVo
             byte[] nv12 = H264FramePipeline.ConvertBgraToNv12(bitmap, out sourceWidth, out sourceHeight);
             // Without quality settings, the "auto" profile is picked from the source size.
             quality = quality ?? H264QualitySettings.ForProfile("auto", sourceWidth, sourceHeight);
-            byte[] encodedBytesValue;
+            byte[] encoded;
             lock (syncRoot)
             {
                 try
@@ -235,16 +235,16 @@ namespace WelmeVo
                         return false;
                     }
 
-                    encodedBytesValue = encoder.Encode(nv12, forceKeyFrame, out reason);
-                    if (encodedBytesValue == null || encodedBytesValue.Length == 0)
+                    encoded = encoder.Encode(nv12, forceKeyFrame, out reason);
+                    if (encoded == null || encoded.Length == 0)
                     {
                         return false;
                     }
                     // Output is normalized to Annex B start codes before packetizing, so receivers
                     // and H264NalInfo.Parse can always split on start codes.
-                    encodedBytesValue = H264FramePipeline.NormalizeToAnnexB(encodedBytesValue);
-                    encodedBytes = encodedBytesValue.Length;
-                    payload = H264FramePipeline.BuildPayload(encodedBytesValue, sourceWidth, sourceHeight, sequence, quality, forceKeyFrame);
+                    encoded = H264FramePipeline.NormalizeToAnnexB(encoded);
+                    encodedBytes = encoded.Length;
+                    payload = H264FramePipeline.BuildPayload(encoded, sourceWidth, sourceHeight, sequence, quality, forceKeyFrame);
                     if (payload == null)
                     {
                         reason = "Media Foundation encoder produced an H.264 sample that could not be packetized.";
